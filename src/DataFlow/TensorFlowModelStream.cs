@@ -102,7 +102,7 @@ namespace AIStreamEngine.DataFlow
                 throw new ArgumentException("Invalid input array");
             }
 
-            if (_model.TensorFormat == ModelTensorFormat.ChannelLast)
+            if (_model.TensorFormat == TensorFormat_1D_Enum.NWC)
             {
                 return data;
             }
@@ -129,7 +129,7 @@ namespace AIStreamEngine.DataFlow
                 throw new ArgumentException("Invalid input array");
             }
 
-            if (_model.TensorFormat == ModelTensorFormat.ChannelLast)
+            if (_model.TensorFormat == TensorFormat_1D_Enum.NWC)
             {
                 return data;
             }

@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using AIStreamEngine.DataFlow;
+using Xunit;
+using static AIStreamEngine.DataFlow.AudioStream;
+
+namespace AIStreamEngine.Tests
+{
+    public class LargeBlockStreamTests
+    {
+        /// <summary>Reads until frames have come or the stream ends, skipping the status buffers.</summary>
+        public static List<float> Read(AudioStream stream, int frames, int request = 10000)
+        {
+            var result = new List<float>();
+            while (result.Count < frames * 2)
+            {
+                var buffer = stream.GetNextBuffer(new BufferRequestData(request));
+                if (buffer.isValid())
+                    result.AddRange(buffer.floatData);
+                else if (buffer.Result == AudioBuffer.ResultEnum.EndOfFile)
+                    break;
+            }
+            return result;
+        }
+
+        public static void AssertSame(float[] expected, int start, List<float> actual, double tolerance = 1e-4)
+        {
+            for (int i = 0; i < actual.Count; i++)
+                Assert.True(System.Math.Abs(expected[start + i] - actual[i]) <= tolerance, $"sample {i}: {expected[start + i]} != {actual[i]}");
+        }
+
+        [Fact]
+        public void BypassGivesTheInputAcrossBlocksAndSeeks()
+        {
+            var samples = TestWav.Sine(441, 20 * 44100);
+            var wav = new WavStream();
+            Assert.True(wav.LoadWavFile(TestWav.Write("20s.wav", samples)));
+            var stream = new LargeBlockStream { Bypass = true };
+            stream.SetParentStream(wav);
+
+            Assert.Equal(AudioBuffer.ResultEnum.StartedNewRequest, stream.GetNextBuffer(new BufferRequestData(10000)).Result);
+            var audio = Read(stream, 250000);
+            Assert.Equal(250000 * 2, audio.Count);
+            AssertSame(samples, 0, audio);
+
+            stream.Seek(AudioPosition.CreateSamplePos(AudioPosition.PositionType.Absolute, 1000));
+            var cached = stream.GetNextBuffer(new BufferRequestData(10000));
+            Assert.True(cached.isValid());
+            AssertSame(samples, 2000, new List<float>(cached.floatData));
+
+            stream.Seek(AudioPosition.CreateTimePos(AudioPosition.PositionType.Absolute, 14));
+            Assert.Equal(AudioBuffer.ResultEnum.StartedNewRequest, stream.GetNextBuffer(new BufferRequestData(10000)).Result);
+            AssertSame(samples, 14 * 44100 * 2, Read(stream, 100000));
+        }
+
+        [Fact]
+        public void FirstReadStartsABlockThenAudioComes()
+        {
+            var wav = new WavStream();
+            Assert.True(wav.LoadWavFile(TestWav.Write("5s.wav", TestWav.Sine(441, 5 * 44100))));
+            var stream = new LargeBlockStream();
+            stream.SetParentStream(wav);
+            Assert.Equal(AudioBuffer.ResultEnum.StartedNewRequest, stream.GetNextBuffer(new BufferRequestData(1000)).Result);
+            var audio = stream.GetNextBuffer(new BufferRequestData(1000));
+            Assert.True(audio.isValid());
+            Assert.Equal(1000, audio.Length);
+            Assert.Equal(1000, stream.GetCurrentPosition().SamplePos);
+        }
+    }
+}
