@@ -45,7 +45,12 @@ namespace AIStreamEngine.BassExtensions
         }
 
         public void SetBandGain(int bandI, float newGain) {
-        
+            if (bandI < _bands.Count) {
+                var band = _bands[bandI];
+                band.fGain = newGain;
+                _bands[bandI] = band;
+                Bass.FXSetParameters(_bandHandle[bandI], ref band);
+            }
         }
 
         public void CreateDefaultEQ()

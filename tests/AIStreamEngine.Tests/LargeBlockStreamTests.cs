@@ -8,7 +8,7 @@ namespace AIStreamEngine.Tests
     public class LargeBlockStreamTests
     {
         /// <summary>Reads until frames have come or the stream ends, skipping the status buffers.</summary>
-        public static List<float> Read(AudioStream stream, int frames, int request = 10000)
+        internal static List<float> Read(AudioStream stream, int frames, int request = 10000)
         {
             var result = new List<float>();
             while (result.Count < frames * 2)
@@ -22,7 +22,7 @@ namespace AIStreamEngine.Tests
             return result;
         }
 
-        public static void AssertSame(float[] expected, int start, List<float> actual, double tolerance = 1e-4)
+        internal static void AssertSame(float[] expected, int start, List<float> actual, double tolerance = 1e-4)
         {
             for (int i = 0; i < actual.Count; i++)
                 Assert.True(System.Math.Abs(expected[start + i] - actual[i]) <= tolerance, $"sample {i}: {expected[start + i]} != {actual[i]}");
