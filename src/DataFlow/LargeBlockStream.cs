@@ -181,7 +181,9 @@ namespace AIStreamEngine.DataFlow
                 AudioBuffer audioBuffer = _parentStream.GetNextBuffer(new BufferRequestData(requestLength));
                 if (audioBuffer.isValid())
                 {
-                    srcData = audioBuffer.floatData;
+                    // A short read (end of file) is padded with zeros to the full block, as above.
+                    srcData = new float[requestLength * 2];
+                    System.Buffer.BlockCopy(audioBuffer.floatData, 0, srcData, 0, Math.Min(audioBuffer.Length, requestLength) * 4 * 2);
 
                     if (audioBuffer.Result == AudioBuffer.ResultEnum.EndOfFile)
                     {

@@ -11,7 +11,7 @@ namespace AIStreamEngine.Tests
         internal static List<float> Read(AudioStream stream, int frames, int request = 10000)
         {
             var result = new List<float>();
-            while (result.Count < frames * 2)
+            while (result.Count < frames * 2L)
             {
                 var buffer = stream.GetNextBuffer(new BufferRequestData(request));
                 if (buffer.isValid())
