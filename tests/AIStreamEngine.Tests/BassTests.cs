@@ -37,11 +37,12 @@ namespace AIStreamEngine.Tests
             Assert.Equal(Math.Sin(2 * Math.PI * 480 * 100 / 44100) * 0.5, first.floatData[200], 2);
 
             long frames = first.Length;
-            AudioBuffer buffer;
-            while ((buffer = stream.GetNextBuffer(new BufferRequestData(4410))).isValid())
-                frames += buffer.Length;
-            Assert.Equal(AudioBuffer.ResultEnum.EndOfFile, buffer.Result);
-            Assert.InRange(frames, 44090, 44110 + 4410);
+            AudioBuffer buffer, last = first;
+            while ((buffer = stream.GetNextBuffer(new BufferRequestData(10000))).isValid())
+                frames += (last = buffer).Length;
+            Assert.Equal(AudioBuffer.ResultEnum.EndOfFile, last.Result);
+            Assert.False(buffer.isValid());
+            Assert.InRange(frames, 44090, 44110);
 
             stream.Seek(AudioPosition.CreateSamplePos(AudioPosition.PositionType.Absolute, 0));
             Assert.Equal(first.floatData, stream.GetNextBuffer(new BufferRequestData(4410)).floatData);

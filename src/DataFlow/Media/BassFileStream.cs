@@ -83,8 +83,8 @@ namespace AIStreamEngine.DataFlow.Media
 
             if (!EOF) {
                 float[] str = new float[len];
-                // ChannelGetData returns a byte count, or -1 on error; a short read leaves the
-                // tail of str at zero, and those zeros still go through ConvertBuffer.
+                // ChannelGetData returns a byte count, or -1 on error; a short read is the end of
+                // the file: only what was read goes on, flagged EndOfFile as WavStream does.
                 int gottenBytes = Bass.ChannelGetData(handle, str, bytespersample);
 
                 AudioFormat format = new AudioFormat(AudioFormat.AudioFormatType.float32, desired_SampleRate, desired_channels);
@@ -97,10 +97,12 @@ namespace AIStreamEngine.DataFlow.Media
                 result.SourcePosition = position;
 
                 if (gottenBytes >= 0) {
+                    bool shortRead = gottenBytes / 4 < len / _channels * _channels;
+                    if (shortRead) Array.Resize(ref str, gottenBytes / 4);
                     float[] retData = ConvertBuffer(str);
 
                     result.floatData = retData;
-                    result.Result = AudioBuffer.ResultEnum.Success;
+                    result.Result = shortRead ? AudioBuffer.ResultEnum.EndOfFile : AudioBuffer.ResultEnum.Success;
 
                     // Advance by output frames: bytes to source frames, then divided by the ratio.
                     _samplePos += (int)((gottenBytes / (_channels*4))/_ratio);
