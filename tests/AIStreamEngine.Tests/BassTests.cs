@@ -15,13 +15,6 @@ namespace AIStreamEngine.Tests
     {
         const BASSFlag DecodeFlags = BASSFlag.BASS_SAMPLE_FLOAT | BASSFlag.BASS_STREAM_DECODE;
 
-        static WavStream Wav(string name, float[] samples)
-        {
-            var wav = new WavStream();
-            Assert.True(wav.LoadWavFile(TestWav.Write(name, samples)));
-            return wav;
-        }
-
         [Fact]
         public void BassFileStreamGives44100StereoFromA48kMonoFile()
         {
@@ -63,7 +56,7 @@ namespace AIStreamEngine.Tests
             Assert.Equal(800, BitConverter.ToInt32(header, 40));
 
             var samples = TestWav.Sine(440, 44100);
-            var wav = Wav("v1.wav", samples);
+            var wav = TestWav.Stream("v1.wav", samples);
             var stream = new StemSeparationStream_v1(wav, (int)DecodeFlags, 44100);
             var info = new Bass.BASS_CHANNELINFO();
             Assert.True(Bass.ChannelGetInfo(stream.streamHandle, ref info));
@@ -89,7 +82,7 @@ namespace AIStreamEngine.Tests
         public void StemSeparationStream_v2PullsTheParentToItsEnd()
         {
             var samples = TestWav.Sine(440, 30000);
-            var wav = Wav("v2.wav", samples);
+            var wav = TestWav.Stream("v2.wav", samples);
             var stream = new StemSeparationStream_v2(wav);
             var pulled = new List<float>();
             var data = new float[16384];

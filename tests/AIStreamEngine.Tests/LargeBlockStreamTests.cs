@@ -32,8 +32,7 @@ namespace AIStreamEngine.Tests
         public void BypassGivesTheInputAcrossBlocksAndSeeks()
         {
             var samples = TestWav.Sine(441, 20 * 44100);
-            var wav = new WavStream();
-            Assert.True(wav.LoadWavFile(TestWav.Write("20s.wav", samples)));
+            var wav = TestWav.Stream("20s.wav", samples);
             var stream = new LargeBlockStream { Bypass = true };
             stream.SetParentStream(wav);
 
@@ -55,8 +54,7 @@ namespace AIStreamEngine.Tests
         [Fact]
         public void FirstReadStartsABlockThenAudioComes()
         {
-            var wav = new WavStream();
-            Assert.True(wav.LoadWavFile(TestWav.Write("5s.wav", TestWav.Sine(441, 5 * 44100))));
+            var wav = TestWav.Stream("5s.wav", TestWav.Sine(441, 5 * 44100));
             var stream = new LargeBlockStream();
             stream.SetParentStream(wav);
             Assert.Equal(AudioBuffer.ResultEnum.StartedNewRequest, stream.GetNextBuffer(new BufferRequestData(1000)).Result);

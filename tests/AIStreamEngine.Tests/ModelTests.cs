@@ -46,13 +46,11 @@ namespace AIStreamEngine.Tests
             Assert.Equal("Error reading model", missing.errorMessage);
         }
 
-        static (float[] samples, TensorFlowModelStream model, DownMix downMix) Chain(string name, int seconds, ITensorFlowModelWrapper wrapper = null)
+        static (float[] samples, TensorFlowModelStream model, DownMix downMix) Chain(string name, int seconds, ITensorFlowModelWrapper wrapper = null, float[] samples = null)
         {
-            var samples = TestWav.Sine(441, seconds * 44100);
-            var wav = new WavStream();
-            Assert.True(wav.LoadWavFile(TestWav.Write(name, samples)));
+            samples ??= TestWav.Sine(441, seconds * 44100);
             var model = new TensorFlowModelStream();
-            model.SetParentStream(wav);
+            model.SetParentStream(TestWav.Stream(name, samples));
             Assert.True(model.Init(wrapper ?? Wrapper(), false));
             var downMix = new DownMix();
             downMix.SetParentStream(model);
@@ -144,13 +142,7 @@ namespace AIStreamEngine.Tests
         public void TensorFlowModelStreamConvertsChannelFirstTensors()
         {
             var samples = TestWav.Sine(441, 250000).Select((s, i) => i % 2 == 0 ? s : -s / 2).ToArray();
-            var wav = new WavStream();
-            Assert.True(wav.LoadWavFile(TestWav.Write("ncw.wav", samples)));
-            var model = new TensorFlowModelStream();
-            model.SetParentStream(wav);
-            Assert.True(model.Init(new ChannelFirstModel(), false));
-            var downMix = new DownMix();
-            downMix.SetParentStream(model);
+            var (_, _, downMix) = Chain("ncw.wav", 0, new ChannelFirstModel(), samples);
             downMix.ChannelLevel[0] = 0;
             AssertSame(samples.Select(s => s * 0.6f).ToArray(), 0, Read(downMix, 200000));
         }

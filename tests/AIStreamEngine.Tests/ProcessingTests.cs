@@ -30,12 +30,7 @@ namespace AIStreamEngine.Tests
             Assert.Equal(new short[] { 500, -1500 }, gain.GetNextBuffer(new BufferRequestData()).intData);
         }
 
-        static WavStream Tone(double frequency, string name)
-        {
-            var wav = new WavStream();
-            Assert.True(wav.LoadWavFile(TestWav.Write(name, TestWav.Sine(frequency, 44100))));
-            return wav;
-        }
+        static WavStream Tone(double frequency, string name) => TestWav.Stream(name, TestWav.Sine(frequency, 44100));
 
         static double Level(AudioStream stream)
         {

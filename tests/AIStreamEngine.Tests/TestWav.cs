@@ -41,6 +41,14 @@ namespace AIStreamEngine.Tests
             return path;
         }
 
+        /// <summary>Writes the samples as a 44.1 kHz stereo float WAV and loads it into a WavStream.</summary>
+        public static WavStream Stream(string name, float[] samples)
+        {
+            var wav = new WavStream();
+            Xunit.Assert.True(wav.LoadWavFile(Write(name, samples)));
+            return wav;
+        }
+
         /// <summary>A sine of the given frequency and amplitude, the same on every channel.</summary>
         public static float[] Sine(double frequency, int frames, int sampleRate = 44100, int channels = 2, double amplitude = 0.5)
         {
