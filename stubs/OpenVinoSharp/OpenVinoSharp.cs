@@ -153,7 +153,7 @@ namespace OpenVinoSharp
                 _outputs = results.Select(r =>
                 {
                     var tensor = r.AsTensor<float>();
-                    return new Tensor(tensor.Dimensions.ToArray().Select(d => (long)d).ToArray()) { data = tensor.ToArray() };
+                    return new Tensor(tensor.Dimensions.ToArray().Select(d => (long)d).ToArray(), tensor.ToArray());
                 }).ToArray();
             }
         }
@@ -164,10 +164,10 @@ namespace OpenVinoSharp
         internal readonly long[] Shape;
         internal float[] Data;
 
-        internal Tensor(long[] shape)
+        internal Tensor(long[] shape, float[] data = null)
         {
             Shape = shape;
-            Data = new float[size];
+            Data = data ?? new float[size];
         }
 
         /// <summary>Element count of the shape; 0 while a dimension is dynamic.</summary>
