@@ -131,7 +131,15 @@ namespace AIStreamEngine.DataFlow
                 int requestLength = (int)(endPos - srcbuffer.endSamplePos);
 
                 AudioBuffer audioBuffer = _parentStream.GetNextBuffer(new BufferRequestData(requestLength));
-                if (audioBuffer.isValid())
+                // An end of file with no data is a read of zero frames: the block is built from
+                // the cached part, with zeros after it, and ends the file there.
+                if (audioBuffer.Result == AudioBuffer.ResultEnum.EndOfFile && audioBuffer.Length == 0)
+                {
+                    audioBuffer = AudioBuffer.CreateBuffer(_srcAudioFormat, srcbuffer.endSamplePos);
+                    audioBuffer.floatData = new float[0];
+                    audioBuffer.Result = AudioBuffer.ResultEnum.EndOfFile;
+                }
+                if (audioBuffer.isValid() || audioBuffer.Result == AudioBuffer.ResultEnum.EndOfFile)
                 {
                     if (audioBuffer.format.DataType != AudioFormat.AudioFormatType.float32)
                     {
@@ -167,10 +175,6 @@ namespace AIStreamEngine.DataFlow
                 }
                 else
                 {
-                    if (audioBuffer.Result == AudioBuffer.ResultEnum.EndOfFile && !EOFreached)
-                    {
-                        EOFreached = true;
-                    }
                     return audioBuffer;
                 }
             }

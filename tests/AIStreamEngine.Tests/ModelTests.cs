@@ -95,6 +95,12 @@ namespace AIStreamEngine.Tests
             var audio = Read(shortMix, int.MaxValue);
             AssertSame(shortSamples, 0, audio.GetRange(0, shortSamples.Length));
 
+            // A source of exactly one block: its last read fills the block, and the next is an empty end of file.
+            var (blockSamples, _, blockMix) = Chain("block.wav", 0, samples: TestWav.Sine(441, 196608));
+            var whole = Read(blockMix, int.MaxValue);
+            Assert.InRange(whole.Count / 2, 196608, 196608 + 20000);
+            AssertSame(blockSamples, 0, whole.GetRange(0, blockSamples.Length));
+
             var (samples, model, downMix) = Chain("10s.wav", 10);
             model.Seek(AudioPosition.CreateTimePos(AudioPosition.PositionType.Absolute, 9));
             var tail = Read(downMix, int.MaxValue);
