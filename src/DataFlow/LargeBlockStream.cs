@@ -312,7 +312,8 @@ namespace AIStreamEngine.DataFlow
                             _samplePos += requestData.minLengthSamples;
                             // When the newest block is being read, the following block is
                             // prefetched on a background task. This is skipped if a request is
-                            // already running, so at most one prefetch runs at a time.
+                            // already running; a second prefetch started before the first takes
+                            // the lock finds the block cached and adds nothing.
                             if (!_EOF_flag && i == _outbuffers.Count - 1)
                             {
                                 //start new request
@@ -456,6 +457,13 @@ namespace AIStreamEngine.DataFlow
                 startPos = override_StartPos;
             }
             long endPos = startPos + grabSize;
+
+            // Two prefetches of one block can start before the first takes the request lock; the
+            // second finds the block cached and neither builds nor adds it again.
+            if (_outbuffers.Any(b => b.startSamplePos == startPos))
+            {
+                return new AudioBuffer() { Result = AudioBuffer.ResultEnum.StartedNewRequest };
+            }
 
             var buffer = GetSrcBuffer_For_SamplePos(startPos, endPos);
             if (buffer.Result == AudioBuffer.ResultEnum.Success)
