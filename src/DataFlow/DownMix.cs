@@ -7,7 +7,8 @@ public class DownMix : AudioStream
 {
     /// <summary>
     /// Folds pairs of interleaved channels onto left and right: channel 2k goes to left and 2k+1
-    /// goes to right, both scaled by pair k's level and balance.
+    /// goes to right, both scaled by pair k's level and balance. A lone last channel (mono) goes to
+    /// both.
     /// </summary>
     private int _inputChannels = -1;
     private const int MAXCHANNELS = 24; 
@@ -70,13 +71,14 @@ public class DownMix : AudioStream
             int channels = sourceBuffer.format.Channels;
 
             // This reads floatData only, so the source must be float32. With an odd channel count,
-            // the last pair reads past the frame.
+            // the last channel is its own right side.
             for (int i=0;i<length;i++)
             {
                 for (int j=0;j<channels;j+=2)
                 {
+                    int right = j + 1 < channels ? j + 1 : j;
                     resultData[i * 2] += sourceBuffer.floatData[i * channels + j] * _channelLevel[j>>1] * _channelL_factor[j>>1];
-                    resultData[i * 2 + 1] += sourceBuffer.floatData[i * channels + j + 1] * _channelLevel[j >> 1]*_channelR_factor[j >> 1];
+                    resultData[i * 2 + 1] += sourceBuffer.floatData[i * channels + right] * _channelLevel[j >> 1]*_channelR_factor[j >> 1];
                 }
             }
 

@@ -1,3 +1,5 @@
+using System;
+
 namespace AIStreamEngine.DataFlow;
 
 /// <summary>
@@ -28,11 +30,11 @@ public class GainStream : IntermediateStream
             }
             else
             {
-                // The int16 product is truncated and cast without clamping, so a gain above 1
-                // wraps around on overflow instead of saturating.
+                // The int16 product is truncated and clamped to the short range, so a gain above 1
+                // saturates instead of wrapping around.
                 for (int l = buf.intData.Length, i = 0; i < l; i++)
                 {
-                    buf.intData[i] = (short)(gainFactor * buf.intData[i]);
+                    buf.intData[i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, gainFactor * buf.intData[i]));
                 }
             }            
 

@@ -28,6 +28,9 @@ namespace AIStreamEngine.Tests
             source.Buffer = Buffer(2, intData: new short[] { 1000, -3001 });
             gain.gainFactor = 0.5f;
             Assert.Equal(new short[] { 500, -1500 }, gain.GetNextBuffer(new BufferRequestData()).intData);
+            gain.gainFactor = 2;
+            source.Buffer = Buffer(2, intData: new short[] { 20000, -20000 });
+            Assert.Equal(new short[] { short.MaxValue, short.MinValue }, gain.GetNextBuffer(new BufferRequestData()).intData);
         }
 
         static WavStream Tone(double frequency, string name) => TestWav.Stream(name, TestWav.Sine(frequency, 44100));
@@ -78,12 +81,14 @@ namespace AIStreamEngine.Tests
         [InlineData(EQBand.EQType.HighShelf, 1000, 0.0, 12.0)]
         [InlineData(EQBand.EQType.HighPass, 1000, -40.0, 0.0)]
         [InlineData(EQBand.EQType.LowPass, 1000, 0.0, -40.0)]
-        public void EachEQTypeShapesLowAndHighTones(EQBand.EQType type, double frequency, double lowDb, double highDb)
+        [InlineData(EQBand.EQType.HighPass, 1000, -40.0, 0.0, 0.0)]
+        [InlineData(EQBand.EQType.LowPass, 1000, 0.0, -40.0, 0.0)]
+        public void EachEQTypeShapesLowAndHighTones(EQBand.EQType type, double frequency, double lowDb, double highDb, double gain = 12)
         {
             bool shelfOrPeak = type != EQBand.EQType.HighPass && type != EQBand.EQType.LowPass;
             foreach (var (tone, expected) in new[] { (100.0, lowDb), (8000.0, highDb) })
             {
-                var band = new EQBand(type, 44100, frequency, shelfOrPeak ? 1 : 0.707, 12);
+                var band = new EQBand(type, 44100, frequency, shelfOrPeak ? 1 : 0.707, gain);
                 var data = TestWav.Sine(tone, 44100);
                 double before = TestWav.Rms(data, 8820);
                 band.ProcessBuffer(data);
@@ -92,7 +97,7 @@ namespace AIStreamEngine.Tests
         }
 
         [Fact]
-        public void DownMixFoldsEightChannelsToStereo()
+        public void DownMixFoldsChannelPairsToStereo()
         {
             var source = new BufferSource { Buffer = Buffer(8, new[] { 1f, 2f, 3f, 4f, 5f, 6f, 7f, 8f }) };
             var downMix = new DownMix();
@@ -103,6 +108,12 @@ namespace AIStreamEngine.Tests
             var result = downMix.GetNextBuffer(new BufferRequestData(1));
             Assert.Equal(2, result.format.Channels);
             Assert.Equal(new[] { 1f + 5 * 0.5f * 0.5f + 7, 2 * 0.5f + 6 * 0.5f + 8 }, result.floatData);
+
+            // A lone last channel, as in a mono source, goes to both sides.
+            source.Buffer = Buffer(1, new[] { 0.5f, -0.25f });
+            downMix.ChannelLevel[0] = 1;
+            downMix.ChannelBalance = new[] { 0f };
+            Assert.Equal(new[] { 0.5f, 0.5f, -0.25f, -0.25f }, downMix.GetNextBuffer(new BufferRequestData(2)).floatData);
         }
     }
 }

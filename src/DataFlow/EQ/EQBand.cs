@@ -265,9 +265,9 @@ namespace AIStreamEngine.DataFlow.EQ
         // Metodo per processare il buffer audio con il filtro selezionato
         public void ProcessBuffer(float[] buffer)
         {
-            // Skips processing when gain rounds to 0 dB. This also skips high-pass and low-pass
-            // bands, whose gain is otherwise unused, and their history is left as it was.
-            if (Bypass || Math.Round(_gain, 3) == 0)
+            // Skips processing when gain rounds to 0 dB, except for high-pass and low-pass bands,
+            // whose gain is unused.
+            if (Bypass || (Math.Round(_gain, 3) == 0 && _type != EQType.HighPass && _type != EQType.LowPass))
             {
                 return; // Se il filtro è in bypass, non fare nulla
             }
