@@ -29,6 +29,10 @@ namespace AIStreamEngine.Tests
             Assert.True(float32.LoadFile(TestWav.Write("float.wav", new[] { 0.1f, 0.2f, 0.3f, 0.4f, 0.5f, 0.6f })));
             Assert.Equal(3, float32.GetDataLengthSamples());
             Assert.Equal(new[] { 0.1f, 0.2f, 0.3f, 0.4f, 0.5f, 0.6f }, float32.GetStereoData_1D());
+
+            var extensible = new GFWavReader();
+            Assert.True(extensible.LoadFile(TestWav.Write("extensible.wav", new[] { 0.5f, -0.25f }, bits: 16, format: 1, extensible: true)));
+            Assert.Equal(new[] { 0.5f, -0.25f }, extensible.GetStereoData_1D(), new FloatComparer(1e-3));
         }
 
         [Fact]

@@ -191,7 +191,7 @@ namespace AIStreamEngine.DataFlow.Media
             UInt32 extraData = 0;
 
             // cbSize is present only in extended fmt chunks (size over 16); 22 marks
-            // WAVE_FORMAT_EXTENSIBLE, whose extra 22 bytes are skipped in the next block.
+            // WAVE_FORMAT_EXTENSIBLE, whose extra 22 bytes are read in the next block.
             if (fileInfo.cksize > 16)
             {
                 extraData = reader.ReadInt16();
@@ -201,9 +201,9 @@ namespace AIStreamEngine.DataFlow.Media
             {
                 reader.ReadInt16();//valid bits per sample
                 reader.ReadInt32();//channel mask
-                // The subformat GUID is skipped, so for extensible files wFormatTag stays 0xFFFE
-                // and fails the check below.
-                reader.jumpAhead(16);//Format sub-chunk
+                // The subformat GUID starts with the real format tag, which replaces 0xFFFE.
+                fileInfo.wFormatTag = reader.ReadInt16();//Format sub-chunk
+                reader.jumpAhead(14);
             }
 
 
@@ -216,12 +216,12 @@ namespace AIStreamEngine.DataFlow.Media
 
             //jump to the data chunk...
             string c = reader.ReadString(4);
-            // Every other chunk is skipped by its declared size until "data" or the end of the
-            // file.
+            // Every other chunk is skipped by its declared size, and the pad byte after an odd
+            // size, until "data" or the end of the file.
             while (c != "data")
             {
                 UInt32 cksize = reader.ReadInt32();
-                reader.jumpAhead((int)cksize);
+                reader.jumpAhead((int)(cksize + (cksize & 1)));
                 c = reader.ReadString(4);
                 if (reader.EOF()) break;
             }
@@ -243,7 +243,8 @@ namespace AIStreamEngine.DataFlow.Media
             // still load.
             if (length > (UInt32)available) length = (UInt32)available;
 
-            // With a data length of 0 or 1, the call succeeds but leaves PCMDataFloat unset.
+            // With a data length of 0 or 1, the call succeeds with no samples.
+            PCMDataFloat = new float[0];
             if (length > 1)
             {
                 if (fileInfo.wFormatTag == WAVE_FORMAT_PCM)
@@ -307,8 +308,8 @@ namespace AIStreamEngine.DataFlow.Media
             int len = PCMData8.Count();
             for (int i = 0; i < len; i++)
             {
-                // Unsigned 8-bit data centred near 127 is mapped to about -1 to +1.
-                PCMDataFloat[i] = (((float)PCMData8[i]) - 127f) / 128;
+                // Unsigned 8-bit data centred on 128 is mapped to -1 to about +1.
+                PCMDataFloat[i] = (((float)PCMData8[i]) - 128f) / 128;
             }
         }
         private void ConvertInt16ToFloat(Int16[] PCMData16)
@@ -439,8 +440,8 @@ namespace AIStreamEngine.DataFlow.Media
                 else if (fileInfo.nChannels == 2)
                 {
                     // Stereo data is already interleaved, so it is copied byte for byte (4 bytes
-                    // per float).
-                    Buffer.BlockCopy(PCMDataFloat, 0, retVal, 0, PCMDataFloat.Count()*4);
+                    // per float); an odd last sample of a truncated file is left out.
+                    Buffer.BlockCopy(PCMDataFloat, 0, retVal, 0, retVal.Length*4);
                     return retVal;
                 }
                 else if (fileInfo.nChannels > 2)
