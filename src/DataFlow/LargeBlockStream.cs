@@ -53,10 +53,9 @@ namespace AIStreamEngine.DataFlow
                         {
                             if (item.pcmData == null)
                             {
-                                // The block at position zero counts as having no left fade. This
-                                // matches the skipLeftFade that GetNextBuffer passes when it makes
-                                // the first request.
-                                bool skipLeftFade = ((item.startSamplePos == 0));
+                                // A block made by GetNextBuffer's own request (the first one, or
+                                // the first after a seek) has no left fade.
+                                bool skipLeftFade = item.skipLeftFade;
                                 item.pcmData = _downmix_multiChannel_to_stereo(item.bypass.pcmData);
                                 // The bypass copy was already faded, so the fade is divided out
                                 // before processing. The model then sees unfaded input, and the
@@ -185,6 +184,10 @@ namespace AIStreamEngine.DataFlow
                 AudioBuffer audioBuffer = _parentStream.GetNextBuffer(new BufferRequestData(requestLength));
                 if (audioBuffer.isValid())
                 {
+                    if (audioBuffer.format.DataType == AudioFormat.AudioFormatType.int16)
+                    {
+                        audioBuffer.Generate_FloatData_From_Int();
+                    }
                     // A short read (end of file) is padded with zeros to the full block, as above.
                     srcData = new float[requestLength * 2];
                     System.Buffer.BlockCopy(audioBuffer.floatData, 0, srcData, 0, Math.Min(audioBuffer.Length, requestLength) * 4 * 2);
@@ -471,6 +474,7 @@ namespace AIStreamEngine.DataFlow
                 Buffer modelBuffer = new Buffer();
                 modelBuffer.startSamplePos = startPos;
                 modelBuffer.EOF = (buffer.Flags == AudioBuffer.FlagsEnum.EOF);
+                modelBuffer.skipLeftFade = skipLeftFade;
                 modelBuffer.channels = _outAudioFormat.Channels;
 
                 // When bypass is on, model output is left null. _bypassProcessBlock fills it
@@ -620,6 +624,8 @@ namespace AIStreamEngine.DataFlow
                     }
                     _outbuffers.Clear();
                     _srcbuffers.Clear();
+                    // The end of file is seen again when the block that holds it is read again.
+                    _EOF_flag = false;
 
                     long startPos = (newSamplePos / stepSize) * stepSize;
                     AudioPosition parentSeekPosition = AudioPosition.CreateSamplePos(AudioPosition.PositionType.Absolute, startPos);
@@ -843,6 +849,7 @@ namespace AIStreamEngine.DataFlow
             }
 
             public bool EOF;
+            public bool skipLeftFade;
 
             /// <summary>
             /// The result is clamped to -1, 0 or 1, so a large position difference cannot overflow

@@ -62,6 +62,14 @@ namespace AIStreamEngine.Tests
             Assert.True(audio.isValid());
             Assert.Equal(1000, audio.Length);
             Assert.Equal(1000, stream.GetCurrentPosition().SamplePos);
+
+            // A 16-bit source is turned into floats on the block's first read too.
+            var int16 = AudioBuffer.CreateBuffer(new AudioFormat(AudioFormat.AudioFormatType.int16, 44100, 2), 0);
+            int16.intData = new short[] { 16384, -8192 };
+            var fromInt16 = new LargeBlockStream { Bypass = true };
+            fromInt16.SetParentStream(new BufferSource { Buffer = int16 });
+            Assert.Equal(AudioBuffer.ResultEnum.StartedNewRequest, fromInt16.GetNextBuffer(new BufferRequestData(1)).Result);
+            Assert.Equal(new[] { 16384 / 32767f, -8192 / 32767f }, fromInt16.GetNextBuffer(new BufferRequestData(1)).floatData);
         }
     }
 }

@@ -86,6 +86,14 @@ namespace AIStreamEngine.Tests
             var again = Read(downMix, 100000);
             AssertSame(samples, muted.Count, bypassed);
             AssertSame(samples, muted.Count + bypassed.Count, again);
+
+            // A block begun after a seek has no left fade, so switching bypass off must not undo one.
+            (_, model, downMix) = Chain("10s.wav", 10, new ChannelFirstModel());
+            model.Bypass = true;
+            model.Seek(AudioPosition.CreateSamplePos(AudioPosition.PositionType.Absolute, 175000));
+            var seekBypassed = Read(downMix, 1000, 1000);
+            model.Bypass = false;
+            AssertSame(samples, 175000 * 2, seekBypassed.Concat(Read(downMix, 20000)).ToList());
         }
 
         [Fact]
@@ -105,6 +113,12 @@ namespace AIStreamEngine.Tests
             model.Seek(AudioPosition.CreateTimePos(AudioPosition.PositionType.Absolute, 9));
             var tail = Read(downMix, int.MaxValue);
             AssertSame(samples, 9 * 44100 * 2, tail.GetRange(0, 44100 * 2));
+
+            // Back from the end to a part no cached block holds.
+            model.Seek(AudioPosition.CreateTimePos(AudioPosition.PositionType.Absolute, 1));
+            var back = Read(downMix, 100000);
+            Assert.Equal(100000 * 2, back.Count);
+            AssertSame(samples, 44100 * 2, back);
         }
 
         [Fact]
@@ -117,7 +131,7 @@ namespace AIStreamEngine.Tests
             Assert.Equal("model samplerate != src Sample Rate", stream.errorStr);
         }
 
-        /// <summary>A channel-first model: stem k of its output is the input times StemGains[k].</summary>
+        /// <summary>A channel-first model that saturates: stem k of its output is the input, clipped to [-1, 1], times StemGains[k].</summary>
         class ChannelFirstModel : ITensorFlowModelWrapper
         {
             public bool Initialized => true;
@@ -139,7 +153,7 @@ namespace AIStreamEngine.Tests
                 int n = DataLengthSamples;
                 for (int c = 0; c < 8; c++)
                     for (int i = 0; i < n; i++)
-                        outputTensor[c * n + i] = inputTensor[c % 2 * n + i] * StemGains[c / 2];
+                        outputTensor[c * n + i] = Math.Max(-1f, Math.Min(1f, inputTensor[c % 2 * n + i])) * StemGains[c / 2];
                 return true;
             }
         }
