@@ -97,6 +97,15 @@ namespace AIStreamEngine.ML
             if (_core == null)
                 _core = new OpenVinoSharp.Core();
 
+            // Init again (a stream reset) releases what the last Init made, and the new model
+            // takes its own Fit.
+            _inferRequest?.Dispose();
+            _compiledModel?.Dispose();
+            _model?.Dispose();
+            _inferRequest = null;
+            _compiledModel = null;
+            _fitCalled = false;
+
             try
             {
                 _model = _core.read_model(modelLocation);
@@ -184,7 +193,7 @@ namespace AIStreamEngine.ML
             {
                 throw new System.Exception("Init not called");
             }
-            // Fit is allowed once per instance, and the flag is never reset.
+            // Fit is allowed once per Init.
             if (_fitCalled)
                 throw new System.Exception("Fit already called");                
 

@@ -57,7 +57,7 @@ namespace OpenVinoSharp
         }
     }
 
-    public class Model
+    public class Model : IDisposable
     {
         internal readonly InferenceSession Session;
         internal readonly List<Node> Inputs;
@@ -95,9 +95,15 @@ namespace OpenVinoSharp
                 throw new ArgumentException("can't reshape " + input.partial_shape.to_string() + " to " + shape.to_string());
             input.partial_shape = shape;
         }
+
+        /// <summary>Releases the ONNX Runtime session.</summary>
+        public void Dispose()
+        {
+            Session.Dispose();
+        }
     }
 
-    public class CompiledModel
+    public class CompiledModel : IDisposable
     {
         internal readonly Model Model;
 
@@ -120,9 +126,13 @@ namespace OpenVinoSharp
         {
             return new InferRequest(Model);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class InferRequest
+    public class InferRequest : IDisposable
     {
         private readonly Model _model;
         private readonly Tensor[] _inputs;
@@ -156,6 +166,10 @@ namespace OpenVinoSharp
                     return new Tensor(tensor.Dimensions.ToArray().Select(d => (long)d).ToArray(), tensor.ToArray());
                 }).ToArray();
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -65,6 +65,8 @@ namespace AIStreamEngine.Tests
             Assert.Equal(196608, wrapper.DataLengthSamples);
             Assert.Equal(8, model.OutputFormat.Channels);
             Assert.True(wrapper.FitCalled);
+            // A reset sets the model up again and fits it anew.
+            Assert.True(model.Init(wrapper, true));
 
             var audio = Read(downMix, int.MaxValue);
             Assert.InRange(audio.Count / 2, samples.Length / 2, samples.Length / 2 + 10000);
