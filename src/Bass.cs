@@ -60,6 +60,9 @@ namespace AIStreamEngine
         [DllImport("bass.dll", EntryPoint = "BASS_ChannelSetFX")]
         public static extern int ChannelSetFX(int handle, BASSFXType type, int priority);
 
+        [DllImport("bass.dll", EntryPoint = "BASS_ChannelRemoveFX")]
+        public static extern bool ChannelRemoveFX(int handle, int fx);
+
         [DllImport("bass.dll", EntryPoint = "BASS_FXSetParameters")]
         public static extern bool FXSetParameters(int handle, ref BASS_DX8_PARAMEQ par);
 

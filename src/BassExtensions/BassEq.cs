@@ -25,8 +25,11 @@ namespace AIStreamEngine.BassExtensions
 
         public void SetBands(List<Bass.BASS_DX8_PARAMEQ> bands)
         {
-            // Old effect handles are forgotten but not removed from the channel, so calling this
-            // again stacks new effects on top.
+            // Old effects are removed from the channel, so calling this again replaces them.
+            foreach (var oldHandle in _bandHandle)
+            {
+                Bass.ChannelRemoveFX(_stream, oldHandle);
+            }
             _bandHandle.Clear();
             _bands = bands;
             var bandIterator = 0;

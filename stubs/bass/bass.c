@@ -316,6 +316,20 @@ DWORD BASS_ChannelSetFX(DWORD handle, DWORD type, int priority)
     return fail(BASS_ERROR_MEM, 0);
 }
 
+BOOL BASS_ChannelRemoveFX(DWORD handle, DWORD fx)
+{
+    DWORD i = fx - FX_HANDLE_BASE - 1;
+    pthread_mutex_lock(&table_lock);
+    if (i >= MAX_HANDLES || !effects[i].used || effects[i].channel != handle) {
+        pthread_mutex_unlock(&table_lock);
+        return fail(BASS_ERROR_HANDLE, 0);
+    }
+    free(effects[i].history);
+    effects[i].used = 0;
+    pthread_mutex_unlock(&table_lock);
+    return succeed(1);
+}
+
 /* A peaking EQ biquad: centre in Hz, bandwidth in semitones, gain in dB. */
 BOOL BASS_FXSetParameters(DWORD handle, const void *params)
 {

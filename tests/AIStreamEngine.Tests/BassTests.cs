@@ -117,6 +117,11 @@ namespace AIStreamEngine.Tests
             eq.SetBandGain(0, 12);
             Assert.Equal(12f, eq.Bands[0].fGain);
             Assert.InRange(level() / input, 3.8, 4.2);
+            // New bands replace the old ones on the channel.
+            eq.CreateDefaultEQ();
+            Assert.Equal(input, level(), 3);
+            eq.SetBandGain(0, 12);
+            Assert.InRange(level() / input, 3.8, 4.2);
             eq.SetBandGain(0, 0);
             Assert.Equal(input, level(), 3);
             Bass.StreamFree(handle);
