@@ -18,7 +18,7 @@ namespace AIStreamEngine.BassExtensions
         private bool _wavHeaderFed = false; // Flag to check if the WAV header has been fed to the stream;
         int _dataLengthSamples = 0;
         int _stream = 0;
-        int _readPosBytes = 0; // Current read position in the stream
+        long _readPosBytes = 0; // Current read position in the stream
 
         byte[] wavheader;
 
@@ -69,7 +69,7 @@ namespace AIStreamEngine.BassExtensions
             _dataLengthSamples = dataLengthSamples;
             // The size of the data chunk in bytes; for example, 44100 stereo frames gives 352800
             // bytes.
-            wavheader = CreateWavHeader(_dataLengthSamples * (sizeof(float) * 2));//8 bytes per stereo sample
+            wavheader = CreateWavHeader((long)_dataLengthSamples * (sizeof(float) * 2));//8 bytes per stereo sample
             // BASS keeps calling these delegates for the life of the stream, so they are held in a
             // field.
             fileProcs = new BASS_FILEPROCS()
@@ -110,9 +110,8 @@ namespace AIStreamEngine.BassExtensions
         // Callback to provide the total file length
         private long FileLenCallback(IntPtr user)
         {
-            // The reported length is the data bytes plus the header. It is computed in int before
-            // being widened to long.
-            return (_dataLengthSamples * (sizeof(float) * 2)) + 44; // data length plus 44 byte WAV header                  
+            // The reported length is the data bytes plus the header, computed in long.
+            return ((long)_dataLengthSamples * (sizeof(float) * 2)) + 44; // data length plus 44 byte WAV header                  
         }
 
         // Callback to handle reading data from the file
@@ -184,9 +183,8 @@ namespace AIStreamEngine.BassExtensions
         // Callback to handle seeking within the stream
         private long FileSeekCallback(long offset, IntPtr user)
         {
-            // The offset is a byte position in the virtual WAV file, header included, and is
-            // truncated to int.
-            _readPosBytes = (int)offset; // Update the read position to the new offset
+            // The offset is a byte position in the virtual WAV file, header included.
+            _readPosBytes = offset; // Update the read position to the new offset
             if (_parentStream != null)
             {
                 // the audio data starts after the WAV header
@@ -201,9 +199,9 @@ namespace AIStreamEngine.BassExtensions
 
         /// <summary>
         /// Builds a 44-byte RIFF/WAVE header for IEEE float stereo at 44100 Hz. dataSize is the
-        /// length of the data chunk in bytes.
+        /// length of the data chunk in bytes, written as the header's unsigned 32-bit size.
         /// </summary>
-        public static byte[] CreateWavHeader(int dataSize)
+        public static byte[] CreateWavHeader(long dataSize)
         {
             // 32-bit float WAV constants
             int sampleRate = 44100;       // Hz
@@ -216,7 +214,7 @@ namespace AIStreamEngine.BassExtensions
             short blockAlign = (short)(numChannels * (bitsPerSample / 8));
             // The RIFF size excludes the 8-byte "RIFF" id and size field: 4 bytes for "WAVE", a
             // 24-byte fmt chunk, and the 8-byte data chunk header, giving 36.
-            int chunkSize = 36 + dataSize; // Total file size - 8 bytes
+            uint chunkSize = (uint)(36 + dataSize); // Total file size - 8 bytes
 
             using (var ms = new MemoryStream(44))
             using (var writer = new BinaryWriter(ms, Encoding.ASCII))
@@ -238,7 +236,7 @@ namespace AIStreamEngine.BassExtensions
 
                 // data subchunk
                 writer.Write(Encoding.ASCII.GetBytes("data"));  // Subchunk2ID
-                writer.Write(dataSize);                      // Subchunk2Size
+                writer.Write((uint)dataSize);                      // Subchunk2Size
 
                 return ms.ToArray();
             }

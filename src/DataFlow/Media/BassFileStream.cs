@@ -70,6 +70,14 @@ namespace AIStreamEngine.DataFlow.Media
             _filePath = FilePath;
         }
 
+        /// <summary>
+        /// Frees the BASS handle, also when the constructor refused the file after opening it.
+        /// </summary>
+        ~BassFileStream()
+        {
+            Bass.StreamFree(handle);
+        }
+
         public override AudioBuffer GetNextBuffer(BufferRequestData requestData)
         {
             // Float count to read from the source: requested output frames scaled to source
@@ -78,7 +86,7 @@ namespace AIStreamEngine.DataFlow.Media
             int bytespersample = len * 4;
             // The position is set again before every read, so reads always start from _samplePos,
             // even after a Seek.
-            int samplePosBytePos = (int) (_samplePos * _ratio * _channels * 4);
+            long samplePosBytePos = (long) (_samplePos * _ratio * _channels * 4);
             Bass.ChannelSetPosition(handle, samplePosBytePos);
 
             if (!EOF) {
@@ -130,7 +138,7 @@ namespace AIStreamEngine.DataFlow.Media
         }
         /// <summary>
         /// A SamplePos of -1 means "use TimePos in seconds"; a relative seek adds to the current
-        /// position. The result is capped at _length and never clamped below zero.
+        /// position. The result is clamped to [0, _length].
         /// </summary>
         public override AudioPosition Seek(AudioPosition audioPosition)
         {
@@ -157,7 +165,7 @@ namespace AIStreamEngine.DataFlow.Media
                 absNewPosition = _samplePos + relativeSeekValue;
             }
 
-            _samplePos = Math.Min(absNewPosition, _length);
+            _samplePos = Math.Max(Math.Min(absNewPosition, _length), 0);
             // Output frames to source bytes, the same mapping GetNextBuffer uses.
             long samplePosBytePos = (long) (_samplePos * _channels * _ratio * 4);
             Bass.ChannelSetPosition(handle, samplePosBytePos);
