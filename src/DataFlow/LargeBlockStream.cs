@@ -86,7 +86,7 @@ namespace AIStreamEngine.DataFlow
         /// With the defaults this is 196608 - 24576 = 172032. Neighbouring blocks therefore overlap
         /// by exactly trimSize samples, which is the length of each fade.
         /// </summary>
-        protected int stepSize { get => (int)(grabSize - trimSize); }
+        protected int stepSize { get => grabSize - trimSize; }
         protected int grabSize = 196608;
         protected int trimSize = 24576;
 
@@ -113,11 +113,10 @@ namespace AIStreamEngine.DataFlow
 
             if (_srcbuffers.Count > 0)
             {
-                var first = _srcbuffers.Last();
-                if (first.startSamplePos <= startPos && first.endSamplePos > startPos)
+                var last = _srcbuffers.Last();
+                if (last.startSamplePos <= startPos && last.endSamplePos > startPos)
                 {
-                    var i = _srcbuffers.Count;
-                    srcbuffer = first;
+                    srcbuffer = last;
                 }
             }
 
@@ -212,8 +211,7 @@ namespace AIStreamEngine.DataFlow
             // tail.
             _srcbuffers.Clear();
             _srcbuffers.Add(buffer);
-            var o = _util_convertBuffer_To_AudioBuffer(buffer, EOFreached);
-            return o;
+            return _util_convertBuffer_To_AudioBuffer(buffer, EOFreached);
         }
 
         AudioBuffer _util_convertBuffer_To_AudioBuffer(Buffer buffer, bool EOFreached)
@@ -265,7 +263,6 @@ namespace AIStreamEngine.DataFlow
 
             var origSamplePos = _samplePos;
             long requestEnd = _samplePos + requestData.minLengthSamples;
-            int trimSamples = trimSize;
             // Only strictly past the end position counts here. A read that starts exactly at the
             // end still goes through the list, where an end buffer is returned.
             if (_EOF_flag && _samplePos > _EOF_samplePos)
@@ -289,7 +286,7 @@ namespace AIStreamEngine.DataFlow
                         // The last trimSize samples of a block are faded. They are used on their
                         // own only at end of file; otherwise they must be summed with the next
                         // block.
-                        if (_outbuffers[i].endSamplePos - trimSamples >= requestEnd || EOF_match)
+                        if (_outbuffers[i].endSamplePos - trimSize >= requestEnd || EOF_match)
                         {
                             //OUTPUT SAMPLE
                             int outBufferDelta = (int)(origSamplePos - _outbuffers[i].startSamplePos);
@@ -323,7 +320,7 @@ namespace AIStreamEngine.DataFlow
                                 long override_startPos = _outbuffers[i].startSamplePos + stepSize;
                                 if (IsLockFree(_LOCK_blockingRequest))
                                 {
-                                    var t = _blockingRequestAsync(override_startPos);
+                                    _blockingRequestAsync(override_startPos);
                                 }
                             }
                             return audioBuffer;
@@ -357,15 +354,15 @@ namespace AIStreamEngine.DataFlow
                                 // because (int)(origSamplePos - _outbuffers[i].startSamplePos) + outLength > Length
 
                                 int outBufferStart_this = (int)(origSamplePos - _outbuffers[i].startSamplePos);
-                                int outLenth_this = outLength;
+                                int outLength_this = outLength;
 
                                 // handle if outLengthIsTooBIG
-                                if (outLenth_this + outBufferStart_this > _outbuffers[i].length)
+                                if (outLength_this + outBufferStart_this > _outbuffers[i].length)
                                 {
-                                    outLenth_this = (int)(_outbuffers[i].length - outBufferStart_this);
+                                    outLength_this = (int)(_outbuffers[i].length - outBufferStart_this);
                                 }
 
-                                util_AddToBlock(thisfloatdata, outBufferStart_this * channels, blendOutput, 0, outLenth_this * channels);
+                                util_AddToBlock(thisfloatdata, outBufferStart_this * channels, blendOutput, 0, outLength_this * channels);
                                 int outBufferStart_next = (int)(origSamplePos - _outbuffers[i + 1].startSamplePos);
                                 int outLength_next = 0;
                                 if (outBufferStart_next < 0)
@@ -497,7 +494,7 @@ namespace AIStreamEngine.DataFlow
                 {
                     // A new block that starts before the oldest cached one means playback went
                     // backwards, so the whole cache is dropped.
-                    if (_outbuffers.Count() > 0 && _outbuffers[0].startSamplePos > startPos)
+                    if (_outbuffers.Count > 0 && _outbuffers[0].startSamplePos > startPos)
                     {
                         //if outcache is bigger than one round, and next timestamp is small than what is in the list, then size decreased
                         _outbuffers.Clear();
@@ -659,11 +656,11 @@ namespace AIStreamEngine.DataFlow
         }
         public override AudioPosition GetCurrentPosition()
         {
-            AudioPosition AudioPosition = new AudioPosition();
-            AudioPosition.SamplePos = _samplePos;
-            AudioPosition.TimePos = AudioPosition.SamplePos / 44100f;
-            AudioPosition.Type = AudioPosition.PositionType.Absolute;
-            return AudioPosition;
+            AudioPosition audioPosition = new AudioPosition();
+            audioPosition.SamplePos = _samplePos;
+            audioPosition.TimePos = audioPosition.SamplePos / 44100f;
+            audioPosition.Type = AudioPosition.PositionType.Absolute;
+            return audioPosition;
         }
 
         static Random random = new Random();
@@ -707,8 +704,6 @@ namespace AIStreamEngine.DataFlow
         protected void _fadePCMData(float[] pcmData, bool fadeLeft, bool fadeRight)
         {
             int channels = _outAudioFormat.Channels;
-            int trimSamples = trimSize;
-
             int length = pcmData.Length;
 
             float factor = 1f / trimSize;
@@ -733,19 +728,17 @@ namespace AIStreamEngine.DataFlow
                 fadeRightIntercept = 1;
             }
 
+            for (int i = 0; i < trimSize; i++)
             {
-                for (int i = 0; i < trimSamples; i++)
+                float leftFactor = i * factor * fadeLeftSlope + fadeLeftIntercept;
+                float rightFactor = i * factor * fadeRightSlope + fadeRightIntercept;
+                int index = i * channels;
+                for (int j = 0; j < channels; j++)
                 {
-                    float leftFactor = i * factor * fadeLeftSlope + fadeLeftIntercept;
-                    float rightFactor = (i) * factor * fadeRightSlope + fadeRightIntercept;
-                    int index = i * channels;
-                    for (int j = 0; j < channels; j++)
-                    {
-                        pcmData[index + j] *= leftFactor;
-                        // Indexing from the end reverses the ramp: frame i from the end is scaled
-                        // by i/trimSize.
-                        pcmData[length - index - j - 1] *= rightFactor;
-                    }
+                    pcmData[index + j] *= leftFactor;
+                    // Indexing from the end reverses the ramp: frame i from the end is scaled
+                    // by i/trimSize.
+                    pcmData[length - index - j - 1] *= rightFactor;
                 }
             }
         }
@@ -757,8 +750,6 @@ namespace AIStreamEngine.DataFlow
         /// </summary>
         protected void _unfadePCMData(float[] pcmData, bool fadeLeft, bool fadeRight, int channels)
         {
-            int trimSamples = trimSize;
-
             int length = pcmData.Length;
 
             float factor = 1f / trimSize;
@@ -783,17 +774,15 @@ namespace AIStreamEngine.DataFlow
                 fadeRightIntercept = 1;
             }
 
+            for (int i = 0; i < trimSize; i++)
             {
-                for (int i = 0; i < trimSamples; i++)
+                float leftFactor = i * factor * fadeLeftSlope + fadeLeftIntercept;
+                float rightFactor = i * factor * fadeRightSlope + fadeRightIntercept;
+                int index = i * channels;
+                for (int j = 0; j < channels; j++)
                 {
-                    float leftFactor = i * factor * fadeLeftSlope + fadeLeftIntercept;
-                    float rightFactor = (i) * factor * fadeRightSlope + fadeRightIntercept;
-                    int index = i * channels;
-                    for (int j = 0; j < channels; j++)
-                    {
-                        pcmData[index + j] /= leftFactor + 0.0000001f;
-                        pcmData[length - index - j - 1] /= rightFactor + 0.0000001f;
-                    }
+                    pcmData[index + j] /= leftFactor + 0.0000001f;
+                    pcmData[length - index - j - 1] /= rightFactor + 0.0000001f;
                 }
             }
         }
