@@ -255,7 +255,7 @@ namespace AIStreamEngine.DataFlow
                 floatData = new float[intData.Length];
                 for (int i = 0, l = intData.Length; i < l; i++)
                 {
-                    floatData[i] = (float)intData[i] / 32767.0f;
+                    floatData[i] = intData[i] / 32767.0f;
                 }
             }
 

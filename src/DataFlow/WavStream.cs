@@ -66,7 +66,7 @@ namespace AIStreamEngine.DataFlow
         {
             int requestLength = requestData.minLengthSamples;
 
-            int desiredLength = (int)Math.Min(this.pcmStereo.GetLength(0) / 2 - this._samplePos, (long)requestLength);
+            int desiredLength = (int)Math.Min(this.pcmStereo.GetLength(0) / 2 - this._samplePos, requestLength);
 
             if (desiredLength > 0)
             {
@@ -128,7 +128,7 @@ namespace AIStreamEngine.DataFlow
 
             // Clamped to [0, length]. Seeking to the length makes the next read return an empty
             // EndOfFile buffer.
-            this._samplePos = Math.Max(Math.Min(newSamplePos, (long)(this.pcmStereo.GetLength(0) / 2)), 0);
+            this._samplePos = Math.Max(Math.Min(newSamplePos, this.pcmStereo.GetLength(0) / 2), 0);
 
             return this.GetCurrentPosition();
         }
@@ -137,7 +137,7 @@ namespace AIStreamEngine.DataFlow
         {
             AudioPosition audioPosition = new AudioPosition();
             audioPosition.SamplePos = this._samplePos;
-            audioPosition.TimePos = (float)audioPosition.SamplePos / (float)sampleRate;
+            audioPosition.TimePos = (float)audioPosition.SamplePos / sampleRate;
             audioPosition.Type = AudioPosition.PositionType.Absolute;
 
             return audioPosition;
@@ -148,7 +148,7 @@ namespace AIStreamEngine.DataFlow
         {
             AudioPosition audioPosition = new AudioPosition();
             audioPosition.SamplePos = this.pcmStereo.GetLength(0) / 2;
-            audioPosition.TimePos = (float)audioPosition.SamplePos / (float)sampleRate;
+            audioPosition.TimePos = (float)audioPosition.SamplePos / sampleRate;
             audioPosition.Type = AudioPosition.PositionType.Absolute;
 
             return audioPosition;

@@ -281,9 +281,9 @@ namespace AIStreamEngine.DataFlow.EQ
                 for (int i = 0; i <= length; i += 2)
                 {
                     // Canale L
-                    double outL = b0 * (double)buffer[i] + b1 * Lxmem1 + b2 * Lxmem2 - a1 * Lymem1 - a2 * Lymem2;
+                    double outL = b0 * buffer[i] + b1 * Lxmem1 + b2 * Lxmem2 - a1 * Lymem1 - a2 * Lymem2;
                     Lxmem2 = Lxmem1;
-                    Lxmem1 = (double)buffer[i];
+                    Lxmem1 = buffer[i];
                     Lymem2 = Lymem1;
                     Lymem1 = outL;
 
@@ -304,9 +304,9 @@ namespace AIStreamEngine.DataFlow.EQ
                 for (int i = 0; i <= length; i++)
                 {
                     // Canale L
-                    double outL = b0 * (double)buffer[i] + b1 * Lxmem1 + b2 * Lxmem2 - a1 * Lymem1 - a2 * Lymem2;
+                    double outL = b0 * buffer[i] + b1 * Lxmem1 + b2 * Lxmem2 - a1 * Lymem1 - a2 * Lymem2;
                     Lxmem2 = Lxmem1;
-                    Lxmem1 = (double)buffer[i];
+                    Lxmem1 = buffer[i];
                     Lymem2 = Lymem1;
                     Lymem1 = outL;
 

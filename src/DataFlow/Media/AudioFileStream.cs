@@ -50,7 +50,7 @@ namespace AIStreamEngine.DataFlow.Media
         {
             int requestLength = requestData.minLengthSamples;
 
-            int desiredLength = (int)Math.Min(this.pcmStereo.GetLength(0) / 2 - this._samplePos, (long)requestLength);
+            int desiredLength = (int)Math.Min(this.pcmStereo.GetLength(0) / 2 - this._samplePos, requestLength);
 
             if (desiredLength > 0)
             {
@@ -112,7 +112,7 @@ namespace AIStreamEngine.DataFlow.Media
 
             // Clamped to [0, length]. Seeking to the length makes the next read return an empty
             // EndOfFile buffer.
-            this._samplePos = Math.Max(Math.Min(newSamplePos, (long)(this.pcmStereo.GetLength(0) / 2)), 0);
+            this._samplePos = Math.Max(Math.Min(newSamplePos, this.pcmStereo.GetLength(0) / 2), 0);
 
             return this.GetCurrentPosition();
         }
@@ -121,7 +121,7 @@ namespace AIStreamEngine.DataFlow.Media
         {
             AudioPosition audioPosition = new AudioPosition();
             audioPosition.SamplePos = this._samplePos;
-            audioPosition.TimePos = (float)audioPosition.SamplePos / (float)sampleRate;
+            audioPosition.TimePos = (float)audioPosition.SamplePos / sampleRate;
             audioPosition.Type = AudioPosition.PositionType.Absolute;
 
             return audioPosition;
@@ -132,7 +132,7 @@ namespace AIStreamEngine.DataFlow.Media
         {
             AudioPosition audioPosition = new AudioPosition();
             audioPosition.SamplePos = this.pcmStereo.GetLength(0) / 2;
-            audioPosition.TimePos = (float)audioPosition.SamplePos / (float)sampleRate;
+            audioPosition.TimePos = (float)audioPosition.SamplePos / sampleRate;
             audioPosition.Type = AudioPosition.PositionType.Absolute;
 
             return audioPosition;

@@ -59,7 +59,7 @@ namespace AIStreamEngine.DataFlow.Media
                 throw new Exception("Source number of channels not supported: " + _channels.ToString());
             }
 
-            _ratio = (float)_sampleRate / (float) desired_SampleRate;
+            _ratio = (float)_sampleRate / desired_SampleRate;
             _length = Bass.ChannelGetLength(handle);
             // Bytes to source frames: each frame is chans floats of 4 bytes, e.g. 1,058,400 stereo
             // bytes give 132,300 frames.
@@ -83,17 +83,17 @@ namespace AIStreamEngine.DataFlow.Media
             // Float count to read from the source: requested output frames scaled to source
             // frames, times the source channel count.
             int len = (int) (requestData.minLengthSamples * _ratio * _channels);
-            int bytespersample = len * 4;
+            int byteCount = len * 4;
             // The position is set again before every read, so reads always start from _samplePos,
             // even after a Seek.
             long samplePosBytePos = (long) (_samplePos * _ratio * _channels * 4);
             Bass.ChannelSetPosition(handle, samplePosBytePos);
 
             if (!EOF) {
-                float[] str = new float[len];
+                float[] sourceData = new float[len];
                 // ChannelGetData returns a byte count, or -1 on error; a short read is the end of
                 // the file: only what was read goes on, flagged EndOfFile as WavStream does.
-                int gottenBytes = Bass.ChannelGetData(handle, str, bytespersample);
+                int gottenBytes = Bass.ChannelGetData(handle, sourceData, byteCount);
 
                 AudioFormat format = new AudioFormat(AudioFormat.AudioFormatType.float32, desired_SampleRate, desired_channels);
                 AudioPosition position = new AudioPosition();
@@ -106,10 +106,8 @@ namespace AIStreamEngine.DataFlow.Media
 
                 if (gottenBytes >= 0) {
                     bool shortRead = gottenBytes / 4 < len / _channels * _channels;
-                    if (shortRead) Array.Resize(ref str, gottenBytes / 4);
-                    float[] retData = ConvertBuffer(str);
-
-                    result.floatData = retData;
+                    if (shortRead) Array.Resize(ref sourceData, gottenBytes / 4);
+                    result.floatData = ConvertBuffer(sourceData);
                     result.Result = shortRead ? AudioBuffer.ResultEnum.EndOfFile : AudioBuffer.ResultEnum.Success;
 
                     // Advance by output frames: bytes to source frames, then divided by the ratio.
@@ -118,14 +116,14 @@ namespace AIStreamEngine.DataFlow.Media
                 }
                 else
                 {
-                    var eventID = Bass.ErrorGetCode();
+                    var errorCode = Bass.ErrorGetCode();
                     // A full buffer is reported as WaitingForRequest so the caller can ask again
                     // later; EOF stays false.
-                    if (eventID == (int)Bass.BASSError.BASS_ERROR_BUFFER) {
+                    if (errorCode == (int)Bass.BASSError.BASS_ERROR_BUFFER) {
                         result.Result = AudioBuffer.ResultEnum.WaitingForRequest;
                         return result; // waiting for available memory in buffer to load next samples
                     }
-                    else if (eventID == (int)Bass.BASSError.BASS_ERROR_ENDED) {
+                    else if (errorCode == (int)Bass.BASSError.BASS_ERROR_ENDED) {
                         return new AudioBuffer(AudioBuffer.ResultEnum.EndOfFile);
                     }
                 }
@@ -177,7 +175,7 @@ namespace AIStreamEngine.DataFlow.Media
         {
             AudioPosition position = new AudioPosition();
             position.SamplePos = _samplePos;
-            position.TimePos = ((float)position.SamplePos / (float)desired_SampleRate);
+            position.TimePos = (float)position.SamplePos / desired_SampleRate;
             position.Type = AudioPosition.PositionType.Absolute;
             return position;
         }
@@ -186,7 +184,7 @@ namespace AIStreamEngine.DataFlow.Media
         {
             AudioPosition position = new AudioPosition();
             position.SamplePos = _length;
-            position.TimePos = ((float)position.SamplePos / (float)desired_SampleRate);
+            position.TimePos = (float)position.SamplePos / desired_SampleRate;
             position.Type = AudioPosition.PositionType.Absolute;
             return position;
         }

@@ -250,25 +250,23 @@ namespace AIStreamEngine.DataFlow.Media
                 if (fileInfo.wFormatTag == WAVE_FORMAT_PCM)
                 {
                     // Bytes per single-channel sample; for example, 16-bit stereo gives 4 / 2 = 2.
-                    uint BlockAlign = fileInfo.nBlockAlign / fileInfo.nChannels;
-                    int wk = reader.getReadPos();
-                    byte[] d = new byte[1];
-                    reader.getDataArray(ref d);
-                    switch (BlockAlign)
+                    uint bytesPerSample = fileInfo.nBlockAlign / fileInfo.nChannels;
+                    int dataStart = reader.getReadPos();
+                    switch (bytesPerSample)
                     {
                         case 1:
                             byte[] temp = new byte[length];
-                            Buffer.BlockCopy(d, wk, temp, 0, (int)length);
+                            Buffer.BlockCopy(fileData, dataStart, temp, 0, (int)length);
                             ConvertInt8ToFloat(temp);
                             break;
                         case 2:
                             Int16[] i16 = new Int16[(int)(length / 2)];
-                            Buffer.BlockCopy(d, wk, i16, 0, i16.Length * 2);
+                            Buffer.BlockCopy(fileData, dataStart, i16, 0, i16.Length * 2);
                             ConvertInt16ToFloat(i16);
                             break;
                         case 4:
                             Int32[] i32 = new Int32[(int)(length / 4)];
-                            Buffer.BlockCopy(d, wk, i32, 0, i32.Length * 4);
+                            Buffer.BlockCopy(fileData, dataStart, i32, 0, i32.Length * 4);
                             ConvertInt32ToFloat(i32);
                             break;
                         // 24-bit (3-byte) PCM and other sizes are rejected here.
@@ -280,14 +278,12 @@ namespace AIStreamEngine.DataFlow.Media
                 else if (fileInfo.wFormatTag == WAVE_FORMAT_IEEE_FLOAT)
                 {
                     // 32-bit float
-                    uint BlockAlign = fileInfo.nBlockAlign / fileInfo.nChannels;
-                    int wk = reader.getReadPos();
-                    byte[] d = new byte[1];
-                    reader.getDataArray(ref d);
-                    if (BlockAlign == 4)
+                    uint bytesPerSample = fileInfo.nBlockAlign / fileInfo.nChannels;
+                    int dataStart = reader.getReadPos();
+                    if (bytesPerSample == 4)
                     {
                         float[] f32 = new float[(int)(length / 4)];
-                        Buffer.BlockCopy(d, wk, f32, 0, f32.Length * 4);
+                        Buffer.BlockCopy(fileData, dataStart, f32, 0, f32.Length * 4);
                         PCMDataFloat = f32; // no conversion needed
                     }
                     else
@@ -309,7 +305,7 @@ namespace AIStreamEngine.DataFlow.Media
             for (int i = 0; i < len; i++)
             {
                 // Unsigned 8-bit data centred on 128 is mapped to -1 to about +1.
-                PCMDataFloat[i] = (((float)PCMData8[i]) - 128f) / 128;
+                PCMDataFloat[i] = (PCMData8[i] - 128f) / 128;
             }
         }
         private void ConvertInt16ToFloat(Int16[] PCMData16)
@@ -318,7 +314,7 @@ namespace AIStreamEngine.DataFlow.Media
             int len = PCMData16.Count();
             for (int i = 0; i < len; i++)
             {
-                PCMDataFloat[i] = PCMData16[i] / ((float)32768);
+                PCMDataFloat[i] = PCMData16[i] / 32768f;
             }
         }
         private void ConvertInt32ToFloat(Int32[] PCMData32)
