@@ -88,7 +88,6 @@ namespace AIStreamEngine.BassExtensions
 
             if (_stream == 0)
             {
-                int errorCode = Bass.ErrorGetCode();
                 throw new Exception("Error creating user file stream");
             }
 
@@ -111,7 +110,7 @@ namespace AIStreamEngine.BassExtensions
         private long FileLenCallback(IntPtr user)
         {
             // The reported length is the data bytes plus the header, computed in long.
-            return ((long)_dataLengthSamples * (sizeof(float) * 2)) + 44; // data length plus 44 byte WAV header                  
+            return (long)_dataLengthSamples * (sizeof(float) * 2) + wavheader.Length; // data length plus the 44-byte WAV header
         }
 
         // Callback to handle reading data from the file

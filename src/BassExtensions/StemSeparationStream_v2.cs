@@ -48,14 +48,12 @@ namespace AIStreamEngine.BassExtensions
 
         public StemSeparationStream_v2(AudioStream parentStream)
         {
-            int streamFlags = BASS_SAMPLE_FLOAT;
-
             _parentStream = parentStream;
             // The delegate is stored in a field so the GC keeps it alive while native code still
             // holds the function pointer.
             _streamProcCallback = _streamProc;
             // Create the callback stream
-            _streamHandle = BASS_StreamCreate(this.sampleRate, this.channelCount, streamFlags, _streamProcCallback, IntPtr.Zero);
+            _streamHandle = BASS_StreamCreate(this.sampleRate, this.channelCount, BASS_SAMPLE_FLOAT, _streamProcCallback, IntPtr.Zero);
 
             if (_streamHandle == 0)
             {

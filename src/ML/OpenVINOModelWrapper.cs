@@ -127,7 +127,6 @@ namespace AIStreamEngine.ML
                 model_input_shape = _model.get_input(model_InputTensor).partial_shape;
             else
                 model_input_shape = _model.input.partial_shape;
-            var aa=model_input_shape.to_string();
 
             if (model_needsReshape)
             {
@@ -140,8 +139,6 @@ namespace AIStreamEngine.ML
                     // The NCW layout puts channels before samples, for example {1, 2, 196608}.
                     target_input_shape = new PartialShape(3, new long[] { 1, InputChannels, DataLengthSamples });
                 }
-                var x = target_input_shape.to_string();
-
                 // Reshape is applied with a single target shape, so a model with more than one
                 // input is rejected by throwing rather than returning false.
                 if (inputN == 1)
